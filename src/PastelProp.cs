@@ -179,6 +179,12 @@ namespace Aldara.PastelScrap
         }
     }
 
+    // An item that the plug-in uses on a left click.
+    public interface IPastelUse
+    {
+        void LocalUse();
+    }
+
     // A pastel prop with a use action that is mirrored to the other peers.
     public abstract class PastelUsable : PastelProp, IPastelUse
     {

@@ -484,4 +484,7 @@ namespace Aldara.PastelScrap
             public float FrontYaw = 0f;
         }
     }
+
+    // Which component Register gives an item; Prop, the Def default, is a plain prop.
+    enum Kind { Prop, Phone, Console, Camera, Toaster, Perfume, SnowGlobe, Gumball, Fan, MusicBox, Toggle, Mug }
 }
