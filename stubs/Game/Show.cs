@@ -11,7 +11,7 @@ namespace Game
     static class Show
     {
         static string F(float f) => f.ToString("0.###", CultureInfo.InvariantCulture);
-        static string N(Object o) => o ? o.name : "none";
+        static string N(Object o) => !o ? "none" : o.name.Length > 0 ? o.name : "unnamed";
 
         public static void Item(GrabbableObject g, TextWriter o)
         {
