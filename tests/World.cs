@@ -25,6 +25,7 @@ namespace PastelScrap.Tests
             Host.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "PastelScrap.dll"));
             Host.Frames(3);
             Host.StartRound();
+            Host.Net.StartServer();
             Host.Frame();
             LoadLog = Log.ToString();
         }
@@ -56,13 +57,19 @@ namespace PastelScrap.Tests
         public readonly StringWriter Out = new StringWriter();
         public readonly dynamic Host;
 
-        public Peer(string pluginDll = null)
+        // A lone host unless the test joins it to others.
+        public Peer(string pluginDll = null, bool lone = true)
         {
             _plugin = pluginDll ?? Path.Combine(AppContext.BaseDirectory, "PastelScrap.dll");
             Host = Activator.CreateInstance(LoadFromAssemblyName(new AssemblyName("Game")).GetType("Game.Host"), (TextWriter)Out);
             Host.LoadPlugins(_plugin);
             Host.Frames(3);
+            Host.StartRound();
+            if (lone) Host.Net.StartServer(null);
         }
+
+        public dynamic Static(string assembly, string type, string field) =>
+            LoadFromAssemblyName(new AssemblyName(assembly)).GetType(type).GetField(field, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null);
 
         protected override Assembly Load(AssemblyName name)
         {

@@ -19,9 +19,9 @@ namespace Game
             Make("Mug", 0.12f, 1f),
             Make("Perfume bottle", 0.1f, 1f),
             Make("Jar of pickles", 0.15f, 0.5f),
-            Make("Remote", 0.1f, 1f, pocket: false),
+            Make("Remote", 0.1f, 1f),
             Make("Cash register", 0.4f, 1f),
-            Make("Hair dryer", 0.2f, 1f),
+            Make("Hair dryer", 0.2f, 1f, pocket: false),
         };
 
         static Item Make(string name, float size, float alpha, bool pocket = true)

@@ -258,13 +258,15 @@ namespace Game
         }
     }
 
-    // The game's input: a left click uses the item in hand.
+    // The game's input: a left click of the local player uses the item in hand.
     sealed class PlayerInput : MonoBehaviour
     {
         void Update()
         {
-            var held = GetComponent<PlayerControllerB>().currentlyHeldObjectServer;
-            if (Mouse.current.leftButton.wasPressedThisFrame && held && !held.isPocketed) held.ItemActivate(true, true);
+            var player = GetComponent<PlayerControllerB>();
+            var held = player.currentlyHeldObjectServer;
+            if (GameNetworkManager.Instance.localPlayerController == player && Mouse.current.leftButton.wasPressedThisFrame && held && !held.isPocketed)
+                held.ItemActivate(true, true);
         }
     }
 }
