@@ -236,7 +236,7 @@ namespace UnityEngine
                 foreach (Transform c in g.transform) Destroy(c.gameObject);
                 foreach (var c in g.components.ToList()) Destroy(c);
                 g.transform.SetParent(null, false);
-                g.destroyed = true;
+                g.destroyed = g.transform.destroyed = true;
             }
             else if (o is Component c && !(c is Transform))
             {
