@@ -126,7 +126,7 @@ namespace PastelScrap.Tests
             Assert.All(mist, t => Assert.True(t.localScale.x > 0f));
             _w.Wait(0.8f);
             Assert.All(mist, t => Assert.True(t == null));
-            Assert.Equal(0, ((IList)Field(perfume, "_mist")).Count);
+            Assert.Empty((IList)Field(perfume, "_mist"));
         }
 
         [Fact]
@@ -195,6 +195,7 @@ namespace PastelScrap.Tests
         public void TheMugMatchesTheRoundsMugAndPicksItsDesignById()
         {
             string[] names = { "Pink", "Mint", "Lavender", "Butter", "Sky", "Cream" };
+            var json = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(PastelScrapPlugin.AssetDir, "CherryMug_colors.json")));
             var colors = PastelScrapPlugin.MugColors;
             PastelScrapPlugin.MugColors = colors.Take(2).ToArray();
             try
@@ -209,7 +210,8 @@ namespace PastelScrap.Tests
                     int pick = (int)(mug.NetworkObjectId % 6);
                     var parts = mug.GetComponentsInChildren<Renderer>().ToDictionary(r => r.name, r => r.sharedMaterial);
                     Assert.Equal("CherryMug_" + names[pick], parts["Body"].mainTexture.name);
-                    Assert.Equal((pick < 2 ? colors[pick] : Color.white).ToString(), parts["Plain"].color.ToString());
+                    var rgb = json.RootElement.GetProperty(names[pick]).EnumerateArray().Select(e => e.GetSingle()).ToArray();
+                    Assert.Equal((pick < 2 ? new Color(rgb[0], rgb[1], rgb[2]) : Color.white).ToString(), parts["Plain"].color.ToString());
                 }
             }
             finally { PastelScrapPlugin.MugColors = colors; }

@@ -33,13 +33,17 @@ namespace PastelScrap.Tests
 
             _w.Host.Pocket();
             _w.Run("click");
+            // Nor when the game reports a pocketed item as the one held.
+            _w.Host.Player.currentlyHeldObjectServer = phone;
+            _w.Run("click");
+            _w.Host.Player.currentlyHeldObjectServer = null;
             _w.Wait(1f);
             Assert.Equal(PastelPhone.OpenAngle, Lid(phone), 1);
 
             _w.Host.Grab(phone);
             var player = GameNetworkManager.Instance.localPlayerController;
             GameNetworkManager.Instance.localPlayerController = null;
-            try { _w.Run("click"); }
+            try { Assert.DoesNotContain("[Error", _w.Run("click")); }
             finally { GameNetworkManager.Instance.localPlayerController = player; }
             _w.Wait(1f);
             Assert.Equal(PastelPhone.OpenAngle, Lid(phone), 1);

@@ -120,6 +120,7 @@ namespace Game
 
         public GrabbableObject Spawn(string id, bool ship = false)
         {
+            if (!Net.IsServer) throw new InvalidOperationException("only the server spawns items");
             var scrap = LethalLib.Modules.Items.scrapItems.FirstOrDefault(s => string.Equals(s.item.spawnPrefab.name, "PastelScrap_" + id, StringComparison.OrdinalIgnoreCase));
             if (scrap == null) throw new ArgumentException("no registered item " + id);
             var go = Object.Instantiate(scrap.item.spawnPrefab);

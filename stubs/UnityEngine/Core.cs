@@ -98,7 +98,6 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public bool TryGetComponent<T>(out T c) => gameObject.TryGetComponent(out c);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
@@ -136,8 +135,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform root => parent == null ? this : parent.root;
-        public int childCount => _children.Count;
-        public Transform GetChild(int i) => _children[i];
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
         public Transform Find(string n) => _children.FirstOrDefault(c => c.name == n);
 
@@ -181,7 +178,7 @@ namespace UnityEngine
             set => localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
         public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;

@@ -98,7 +98,6 @@ namespace UnityEngine
                 }
                 return new Vector3(Deg(ex), Deg(ey), Deg(ez));
             }
-            set => this = Euler(value);
         }
 
         static float Deg(double r)
@@ -127,7 +126,6 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1, 1, 1, 1);
-        public static Color black => new Color(0, 0, 0, 1);
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
         public static Color Lerp(Color p, Color q, float t)
         {
@@ -190,7 +188,6 @@ namespace UnityEngine
     {
         static readonly System.Random Rng = new System.Random();
         public static int Range(int min, int max) => max <= min ? min : Rng.Next(min, max);
-        public static float Range(float min, float max) => min + (float)Rng.NextDouble() * (max - min);
     }
 
     // Advanced by the engine stand-in once a frame.

@@ -49,12 +49,10 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
     {
-        public bool enabled = true;
         public Material sharedMaterial;
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
         [NonSerialized] bool _ownMaterial;
@@ -120,7 +118,6 @@ namespace UnityEngine
         public void SetTexture(string n, Texture t) => _values[n] = t;
         public Texture GetTexture(string n) => _values.TryGetValue(n, out var v) ? v as Texture : null;
         public void EnableKeyword(string k) => _keywords.Add(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
         public Color color { get => GetColor(shader.mainColor); set => SetColor(shader.mainColor, value); }
         public Texture mainTexture { get => GetTexture(shader.mainTexture); set => SetTexture(shader.mainTexture, value); }
     }
@@ -189,10 +186,7 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
-            new Sprite { texture = texture, rect = rect, name = texture.name };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { name = texture.name };
     }
 
     public sealed class Light : Behaviour
@@ -206,7 +200,7 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled = true, isTrigger;
+        public bool isTrigger;
     }
 
     public sealed class BoxCollider : Collider
@@ -220,7 +214,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => (float)samples / frequency;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
