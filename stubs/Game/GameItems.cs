@@ -22,6 +22,7 @@ namespace Game
             Make("Remote", 0.1f, 1f),
             Make("Cash register", 0.4f, 1f),
             Make("Hair dryer", 0.2f, 1f, pocket: false),
+            Make("Clock", 0.1f, 1f),
         };
 
         static Item Make(string name, float size, float alpha, bool pocket = true)
