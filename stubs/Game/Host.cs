@@ -31,7 +31,6 @@ namespace Game
         readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
         Transform _hand;
         public readonly NetworkManager Net = new NetworkManager();
-        public readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
         public PlayerControllerB Player { get; private set; }
         // When set, each frame waits for its turn at 60 frames a second.
         public bool RealTime;
@@ -69,7 +68,7 @@ namespace Game
                 }
                 _out.WriteLine("[Info   :   BepInEx] Loading [" + meta.Name + " " + meta.Version + "]");
                 Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = dll };
-                Plugins.Add((BaseUnityPlugin)new GameObject(meta.Name).AddComponent(type));
+                new GameObject(meta.Name).AddComponent(type);
                 _loaded.Add(meta.GUID);
             }
         }
