@@ -93,7 +93,8 @@ namespace UnityEngine
                 }
                 else
                 {
-                    ey = Math.Atan2(2.0 * (x * z - w * y) * -Math.Sign(sx), 1.0 - 2.0 * (y * y + z * z));
+                    // Turned a quarter about X, Y and Z turn about the same axis: all goes to Y.
+                    ey = 2.0 * Math.Atan2(y, w);
                     ez = 0;
                 }
                 return new Vector3(Deg(ex), Deg(ey), Deg(ez));
