@@ -28,8 +28,8 @@ namespace PastelScrap.Tests
         [Fact]
         public void ThePhoneLidEasesOpenAndShutAndClosesOnDrop()
         {
-            var phone = (PastelPhone)InHand("FlipPhone");
-            float Lid() => (float)(2 * Math.Atan2(phone.LidPivot.localRotation.x, phone.LidPivot.localRotation.w) * 180 / Math.PI);
+            var phone = InHand("FlipPhone");
+            float Lid() => PlayTests.Lid(phone);
             _w.Run("click");
             _w.Wait(0.1f);
             Assert.InRange(Lid(), 40f, 120f);

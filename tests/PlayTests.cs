@@ -13,7 +13,7 @@ namespace PastelScrap.Tests
         public PlayTests(World w) { _w = w; w.Drop(); }
 
         // The lid's angle about its X axis.
-        static float Lid(GrabbableObject phone)
+        internal static float Lid(GrabbableObject phone)
         {
             var q = ((PastelPhone)phone).LidPivot.localRotation;
             return (float)(2 * Math.Atan2(q.x, q.w) * 180 / Math.PI);
