@@ -189,6 +189,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> Objects = new List<GameObject>();
         static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
+        static readonly Dictionary<Type, int> Orders = new Dictionary<Type, int>();
 
         // Advances Time, then runs Start once before the first Update, Update and LateUpdate of every
         // enabled MonoBehaviour on a live object, in DefaultExecutionOrder.
@@ -199,10 +200,16 @@ namespace UnityEngine
             Time.time += dt;
             Objects.RemoveAll(o => o.destroyed);
             var all = Objects.Where(o => o.live).SelectMany(o => o.components.OfType<MonoBehaviour>())
-                .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0).ToList();
+                .OrderBy(b => Order(b.GetType())).ToList();
             foreach (var b in all.Where(b => !b.started)) if (Runs(b)) { b.started = true; Call(b, "Start"); }
             foreach (var b in all) if (Runs(b) && b.started) Call(b, "Update");
             foreach (var b in all) if (Runs(b) && b.started) Call(b, "LateUpdate");
+        }
+
+        static int Order(Type t)
+        {
+            if (!Orders.TryGetValue(t, out int order)) Orders[t] = order = t.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return order;
         }
 
         static bool Runs(MonoBehaviour b) => b.enabled && !b.destroyed && b.gameObject.live;
