@@ -300,7 +300,7 @@ namespace Aldara.PastelScrap
         float _acc2, _clearT;
         int _clearRow = -1;
 
-        void BkInit() { Array.Clear(_board, 0, _board.Length); Spawn(); _acc2 = 0; }
+        void BkInit() { Array.Clear(_board, 0, _board.Length); _clearRow = -1; Spawn(); _acc2 = 0; }
 
         void Spawn()
         {
