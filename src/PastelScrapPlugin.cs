@@ -253,7 +253,7 @@ namespace Aldara.PastelScrap
                 default: comp = prefab.AddComponent<PastelProp>(); break;
             }
             comp.itemProperties = item;
-            ((PastelProp)(object)comp).FrontYaw = d.FrontYaw;
+            ((PastelProp)comp).FrontYaw = d.FrontYaw;
             comp.grabbable = true;
             comp.grabbableToEnemies = true;
             comp.isInFactory = true;
