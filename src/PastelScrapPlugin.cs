@@ -212,9 +212,9 @@ namespace Aldara.PastelScrap
                 {
                     // The stored value is 90 minus FrontYaw. The default FrontYaw of 0 gives 90,
                     // and the slippers' -90 gives 180.
-                    float frontYaw = 90f - d.FrontYaw;
-                    if (fy.FieldType == typeof(int)) fy.SetValue(item, (int)frontYaw);
-                    else if (fy.FieldType == typeof(float)) fy.SetValue(item, frontYaw);
+                    float floorYOffset = 90f - d.FrontYaw;
+                    if (fy.FieldType == typeof(int)) fy.SetValue(item, (int)floorYOffset);
+                    else if (fy.FieldType == typeof(float)) fy.SetValue(item, floorYOffset);
                 }
             }
             catch { }
