@@ -117,7 +117,7 @@ namespace Aldara.PastelScrap
                 GameObject pivot = new GameObject("LidPivot");
                 pivot.transform.SetParent(body.transform, false);
                 pivot.transform.localPosition = new Vector3(0f, 0f, pivotZ);
-                pivot.transform.localRotation = Quaternion.AngleAxis(180f, Vector3.right);
+                pivot.transform.localRotation = Quaternion.AngleAxis(PastelPhone.ClosedAngle, Vector3.right);
                 foreach (GameObject go in parts["Lid"]) go.transform.SetParent(pivot.transform, false);
                 lidPivot = pivot.transform;
             }
