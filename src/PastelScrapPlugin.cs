@@ -297,21 +297,21 @@ namespace Aldara.PastelScrap
                 // Only the vanilla size is multiplied by its prefab's lossyScale.
                 vs.Scale(vt.lossyScale);
                 Bounds ob = Assets.LocalBounds(MugPrefab.transform, 0.01f);
-                Vector3 os_ = ob.size;
-                float vv = Mathf.Abs(vs.x * vs.y * vs.z), ov = Mathf.Abs(os_.x * os_.y * os_.z);
+                Vector3 os = ob.size;
+                float vv = Mathf.Abs(vs.x * vs.y * vs.z), ov = Mathf.Abs(os.x * os.y * os.z);
                 // Matching by the cube root of the volume ratio scales all three axes evenly. For
                 // example, a vanilla volume 8 times ours gives a ratio of 2. If either volume is
                 // near zero, as with flat bounds, it falls back to the ratio of the largest
                 // dimensions.
                 float ratio = (vv > 1e-9f && ov > 1e-9f) ? Mathf.Pow(vv / ov, 1f / 3f) :
-                    Mathf.Max(vs.x, Mathf.Max(vs.y, vs.z)) / Mathf.Max(os_.x, Mathf.Max(os_.y, os_.z));
+                    Mathf.Max(vs.x, Mathf.Max(vs.y, vs.z)) / Mathf.Max(os.x, Mathf.Max(os.y, os.z));
                 // A NaN ratio, or one outside 0.2 to 4, is rejected and the mug keeps ratio 1.
                 if (float.IsNaN(ratio) || ratio < 0.2f || ratio > 4f) { Log.LogWarning("mug ratio out of range " + ratio); return _mugRatio; }
                 _mugRatio = ratio;
                 // This scaling happens at most once, because later calls return the cached ratio
                 // before reaching it.
                 if (MugItem != null) MugItem.verticalOffset *= ratio;
-                Log.LogDebug("Mug matched to vanilla: vanilla " + vs + " ours " + os_ + " ratio " + ratio);
+                Log.LogDebug("Mug matched to vanilla: vanilla " + vs + " ours " + os + " ratio " + ratio);
             }
             catch (System.Exception e) { Log.LogWarning("mug size: " + e.Message); }
             return _mugRatio;
