@@ -130,9 +130,9 @@ namespace Aldara.PastelScrap
             // The payload is 8 + 4 + 8 = 20 bytes, which fits in 32.
             using (var w = new Unity.Netcode.FastBufferWriter(32, Unity.Collections.Allocator.Temp))
             {
-                ulong id = no.NetworkObjectId; w.WriteValueSafe(id);
+                w.WriteValueSafe(no.NetworkObjectId);
                 w.WriteValueSafe(seed);
-                ulong from = nm.LocalClientId; w.WriteValueSafe(from);
+                w.WriteValueSafe(nm.LocalClientId);
                 // A server or host sends straight to every other client. A client sends only to
                 // the server, client id 0, which then relays.
                 if (nm.IsServer) ToClients(w, nm.LocalClientId);
