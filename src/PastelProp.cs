@@ -344,7 +344,7 @@ namespace Aldara.PastelScrap
                 // Six games: the first power on starts game 0, each later one picks another
                 // game at random, never the same twice in a row.
                 if (_pick == null) _pick = new System.Random(Seed());
-                const int n = 6;
+                const int n = PixelGames.Count;
                 // Next(n - 1) gives 0..4, so the step is 1..5 and never returns to the current
                 // game. From game 2 the result is one of 3, 4, 5, 0 or 1.
                 _game = _powerCount == 0 ? 0 : (_game + 1 + _pick.Next(n - 1)) % n;
