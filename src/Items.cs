@@ -491,7 +491,7 @@ namespace Aldara.PastelScrap
 
     public sealed class PastelToggle : PastelUsable
     {
-        private Transform _n;
+        private Transform _onPart;
         private bool _on;
         private bool _flame;
         private float _k;
@@ -499,24 +499,24 @@ namespace Aldara.PastelScrap
         private float _next;
         private Light _light;
         private Component _hd;
-        private PropertyInfo _hdI;
+        private PropertyInfo _hdIntensity;
 
         public override void Start()
         {
             base.Start();
-            _n = PastelProp.FindDeep(transform, "FlameOn");
+            _onPart = PastelProp.FindDeep(transform, "FlameOn");
             // An item counts as a candle only when it has FlameOn. Otherwise ScreenOn is used with
             // no light.
-            _flame = _n != null;
-            if (_n == null) _n = PastelProp.FindDeep(transform, "ScreenOn");
-            if (_n != null) _n.localScale = Vector3.one * 0.0001f;
-            if (_flame && _n != null)
+            _flame = _onPart != null;
+            if (_onPart == null) _onPart = PastelProp.FindDeep(transform, "ScreenOn");
+            if (_onPart != null) _onPart.localScale = Vector3.one * 0.0001f;
+            if (_flame && _onPart != null)
             {
                 try
                 {
                     var go = new GameObject("PastelCandleLight");
-                    go.transform.SetParent(_n.parent, false);
-                    go.transform.localPosition = _n.localPosition + new Vector3(0f, 0.012f, 0f);
+                    go.transform.SetParent(_onPart.parent, false);
+                    go.transform.localPosition = _onPart.localPosition + new Vector3(0f, 0.012f, 0f);
                     _light = go.AddComponent<Light>();
                     _light.type = LightType.Point;
                     _light.range = 2.5f;
@@ -526,7 +526,7 @@ namespace Aldara.PastelScrap
                     if (hdType != null)
                     {
                         _hd = go.GetComponent(hdType) ?? go.AddComponent(hdType);
-                        _hdI = hdType.GetProperty("intensity", BindingFlags.Instance | BindingFlags.Public);
+                        _hdIntensity = hdType.GetProperty("intensity", BindingFlags.Instance | BindingFlags.Public);
                     }
                     _light.enabled = false;
                 }
@@ -563,7 +563,7 @@ namespace Aldara.PastelScrap
             _light.enabled = k > 0.01f;
             try
             {
-                if (_hd != null && _hdI != null) _hdI.SetValue(_hd, 220f * k);
+                if (_hd != null && _hdIntensity != null) _hdIntensity.SetValue(_hd, 220f * k);
                 else _light.intensity = 1.2f * k;
             }
             catch
@@ -575,7 +575,7 @@ namespace Aldara.PastelScrap
         public override void Update()
         {
             base.Update();
-            if (_n == null) return;
+            if (_onPart == null) return;
             _t += Time.deltaTime;
             if (_flame)
             {
@@ -586,8 +586,8 @@ namespace Aldara.PastelScrap
                 // While lighting, the flame swells up to 1.25× at k = 0.5 and settles to 1 at
                 // full. Going out has no swell.
                 float s = _k <= 0f ? 0.0001f : _k * (_on && _k < 1f ? 1f + 0.25f * Mathf.Sin(_k * Mathf.PI) : 1f);
-                _n.localScale = new Vector3(s * (1f - flicker * 0.5f), Mathf.Max(0.0001f, s * (1f + flicker)), s * (1f - flicker * 0.5f));
-                _n.localRotation = Quaternion.Euler(Mathf.Sin(_t * 3.3f) * 4f * _k, 0f, Mathf.Sin(_t * 2.7f) * 4f * _k);
+                _onPart.localScale = new Vector3(s * (1f - flicker * 0.5f), Mathf.Max(0.0001f, s * (1f + flicker)), s * (1f - flicker * 0.5f));
+                _onPart.localRotation = Quaternion.Euler(Mathf.Sin(_t * 3.3f) * 4f * _k, 0f, Mathf.Sin(_t * 2.7f) * 4f * _k);
                 // Flicker can push the light above k, up to about 1.115 × 220 in HD units.
                 SetLight(_k * (1f + flicker));
                 return;
@@ -595,7 +595,7 @@ namespace Aldara.PastelScrap
             _k = Mathf.MoveTowards(_k, _on ? 1f : 0f, Time.deltaTime * 14f);
             float w = Mathf.Max(0.0001f, _k);
             // The screen height follows k², so it collapses vertically before it narrows.
-            _n.localScale = new Vector3(w, Mathf.Max(0.0001f, _k * _k), w);
+            _onPart.localScale = new Vector3(w, Mathf.Max(0.0001f, _k * _k), w);
         }
     }
 
