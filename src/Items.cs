@@ -401,7 +401,7 @@ namespace Aldara.PastelScrap
     public sealed class PastelSnowGlobe : PastelLooper
     {
         private float _t;
-        private readonly Transform[] _g = new Transform[3];
+        private readonly Transform[] _flakes = new Transform[3];
         private readonly Vector3[] _p0 = new Vector3[3];
         private readonly float[] _ang = new float[3];
         private static readonly float[] Speed = { 70f, -50f, 110f };
@@ -415,8 +415,8 @@ namespace Aldara.PastelScrap
             base.Start();
             for (int i = 0; i < 3; i++)
             {
-                _g[i] = PastelProp.FindDeep(transform, "Snow" + i);
-                if (_g[i] != null) _p0[i] = _g[i].localPosition;
+                _flakes[i] = PastelProp.FindDeep(transform, "Snow" + i);
+                if (_flakes[i] != null) _p0[i] = _flakes[i].localPosition;
             }
         }
 
@@ -427,11 +427,11 @@ namespace Aldara.PastelScrap
             _t += dt * k;
             for (int i = 0; i < 3; i++)
             {
-                if (_g[i] == null) continue;
+                if (_flakes[i] == null) continue;
                 _ang[i] += Speed[i] * k * dt;
-                _g[i].localRotation = Quaternion.Euler(0f, _ang[i], 0f);
+                _flakes[i].localRotation = Quaternion.Euler(0f, _ang[i], 0f);
                 // Each flake group bobs 0.004 up and down with its own phase, 1.7 rad apart.
-                _g[i].localPosition = _p0[i] + Vector3.up * (0.004f * Mathf.Sin(_t * 2.1f + i * 1.7f) * k);
+                _flakes[i].localPosition = _p0[i] + Vector3.up * (0.004f * Mathf.Sin(_t * 2.1f + i * 1.7f) * k);
             }
         }
     }
