@@ -11,7 +11,7 @@ namespace Aldara.PastelScrap
         public readonly Texture2D Tex;
         readonly Color32[] _b = new Color32[W * H];
 
-        int _g, _score;
+        int _game, _score;
         float _boot, _t;
         System.Random _r = new System.Random(1);
 
@@ -88,9 +88,9 @@ namespace Aldara.PastelScrap
         public void Begin(int game, int seed)
         {
             // Reseeding makes a game replay identically for the same seed.
-            _g = game; _r = new System.Random(seed); _score = 0; _t = 0;
+            _game = game; _r = new System.Random(seed); _score = 0; _t = 0;
             _boot = 0.8f;
-            switch (_g)
+            switch (_game)
             {
                 case 0: LcInit(); break;
                 case 1: SnInit(); break;
@@ -121,7 +121,7 @@ namespace Aldara.PastelScrap
                 // During boot the game itself does not advance, although _t still does.
                 Push(); return;
             }
-            switch (_g)
+            switch (_game)
             {
                 case 0: Lc(dt); break;
                 case 1: Sn(dt); break;
