@@ -230,14 +230,14 @@ namespace Aldara.PastelScrap
         {
             // Food never lands on the snake. The grid has 280 cells and the snake stays near 61 at
             // most, so the loop ends.
-            do { _food = new Vector2Int(_r.Next(20), _r.Next(14)); } while (_snake.Contains(_food));
+            do { _food = new Vector2Int(_r.Next(SW), _r.Next(SH)); } while (_snake.Contains(_food));
         }
 
         /// <summary>
         /// The last segment is left out of the collision check because a normal step removes it.
         /// GetRange needs at least one segment, and the snake always has four or more.
         /// </summary>
-        bool Free(Vector2Int p) => p.x >= 0 && p.y >= 0 && p.x < 20 && p.y < 14 && !_snake.GetRange(0, _snake.Count - 1).Contains(p);
+        bool Free(Vector2Int p) => p.x >= 0 && p.y >= 0 && p.x < SW && p.y < SH && !_snake.GetRange(0, _snake.Count - 1).Contains(p);
 
         void Sn(float dt)
         {
@@ -277,13 +277,13 @@ namespace Aldara.PastelScrap
 
             Clear(C(40, 48, 78));
             // desk carpet checker
-            for (int j = 0; j < 14; j++)
-                for (int i = 0; i < 20; i++) if (((i + j) & 1) == 0) Rect(i * 4, 8 + j * 4, 4, 4, C(46, 55, 88));
+            for (int j = 0; j < SH; j++)
+                for (int i = 0; i < SW; i++) if (((i + j) & 1) == 0) Rect(i * SG, 8 + j * SG, SG, SG, C(46, 55, 88));
             // heart-shaped food
-            Rect(_food.x * 4 + 1, 8 + _food.y * 4, 2, 4, C(255, 110, 150));
-            Rect(_food.x * 4, 9 + _food.y * 4, 4, 2, C(255, 110, 150));
+            Rect(_food.x * SG + 1, 8 + _food.y * SG, 2, SG, C(255, 110, 150));
+            Rect(_food.x * SG, 9 + _food.y * SG, SG, 2, C(255, 110, 150));
             for (int i = _snake.Count - 1; i >= 0; i--)
-                Rect(_snake[i].x * 4, 8 + _snake[i].y * 4, 4 - (i == 0 ? 0 : 1), 4 - (i == 0 ? 0 : 1), i == 0 ? C(90, 210, 170) : C(160, 240, 205));
+                Rect(_snake[i].x * SG, 8 + _snake[i].y * SG, SG - (i == 0 ? 0 : 1), SG - (i == 0 ? 0 : 1), i == 0 ? C(90, 210, 170) : C(160, 240, 205));
             Hud(C(26, 30, 52), C(160, 240, 205));
         }
 
