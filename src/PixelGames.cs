@@ -395,8 +395,8 @@ namespace Aldara.PastelScrap
             }
 
             Clear(C(52, 40, 72));
-            Rect(BX - 1, BY - 1, BW * 4 + 2, BH * 4 + 2, C(255, 214, 226));
-            Rect(BX, BY, BW * 4, BH * 4, C(28, 24, 44));
+            Rect(BX - 1, BY - 1, BW * BC + 2, BH * BC + 2, C(255, 214, 226));
+            Rect(BX, BY, BW * BC, BH * BC, C(28, 24, 44));
             for (int x = 0; x < BW; x++) for (int y = 0; y < BH; y++)
             {
                 if (_board[x, y] != 0)
