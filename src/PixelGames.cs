@@ -579,7 +579,7 @@ namespace Aldara.PastelScrap
                     if (Mathf.Abs(_bv.x) < 8) _bv.x = 8 * Mathf.Sign(_bv.x + 0.01f);
                 }
                 // A lost ball respawns above the paddle, while the bricks and the score stay.
-                if (_ball.y > 64) { _ball = new Vector2(_pad, 50); _bv = new Vector2(30, -40); }
+                if (_ball.y > H) { _ball = new Vector2(_pad, 50); _bv = new Vector2(30, -40); }
                 // C# integer division truncates toward zero, so the x >= 4 and y >= 10 checks
                 // below are what keep the strip left of and above the grid out of it. For example,
                 // x = 1 gives (1 - 4) / 8 = 0, which would wrongly map to column 0. Columns are 8
