@@ -215,7 +215,7 @@ namespace Aldara.PastelScrap
         const int SG = 4, SW = 20, SH = 14;
         readonly List<Vector2Int> _snake = new List<Vector2Int>();
         Vector2Int _dir, _food;
-        float _acc1;
+        float _snakeAcc;
 
         void SnInit()
         {
@@ -223,7 +223,7 @@ namespace Aldara.PastelScrap
             for (int i = 0; i < 4; i++) _snake.Add(new Vector2Int(6 - i, 7));
             _dir = Vector2Int.right;
             NewFood();
-            _acc1 = 0;
+            _snakeAcc = 0;
         }
 
         void NewFood()
@@ -241,10 +241,10 @@ namespace Aldara.PastelScrap
 
         void Sn(float dt)
         {
-            _acc1 += dt;
-            while (_acc1 > 0.11f)
+            _snakeAcc += dt;
+            while (_snakeAcc > 0.11f)
             {
-                _acc1 -= 0.11f;
+                _snakeAcc -= 0.11f;
                 // among safe moves pick the one closest to the food
                 Vector2Int best = Vector2Int.zero; int bd = int.MaxValue;
                 // The candidates are straight ahead and the two 90-degree turns, so the snake
@@ -297,10 +297,10 @@ namespace Aldara.PastelScrap
         readonly int[,] _board = new int[BW, BH];
         int _pk, _px, _py, _tx;
         int[] _pc = new int[8];
-        float _acc2, _clearT;
+        float _pieceAcc, _clearT;
         int _clearRow = -1;
 
-        void BkInit() { Array.Clear(_board, 0, _board.Length); _clearRow = -1; Spawn(); _acc2 = 0; }
+        void BkInit() { Array.Clear(_board, 0, _board.Length); _clearRow = -1; Spawn(); _pieceAcc = 0; }
 
         void Spawn()
         {
@@ -370,11 +370,11 @@ namespace Aldara.PastelScrap
             }
             else
             {
-                _acc2 += dt;
+                _pieceAcc += dt;
                 // Stepping stops as soon as a clear starts, so no piece moves during the flash.
-                while (_acc2 > 0.09f && _clearRow < 0)
+                while (_pieceAcc > 0.09f && _clearRow < 0)
                 {
-                    _acc2 -= 0.09f;
+                    _pieceAcc -= 0.09f;
                     // Each 0.09 s tick does one thing: slide one column toward the target, else
                     // drop one row, else lock the piece.
                     if (_px != _tx && Fits(_px + Math.Sign(_tx - _px), _py)) _px += Math.Sign(_tx - _px);
