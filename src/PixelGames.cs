@@ -174,7 +174,7 @@ namespace Aldara.PastelScrap
                 int px = (int)_scrap[i];
                 // Caps are scored and removed while inside x 27 to 37. Iterating backwards keeps
                 // RemoveAt from skipping entries.
-                if (px < 38 && px > 26) { _score += P(); _flash = 0.25f; _scrap.RemoveAt(i); continue; }
+                if (px < 38 && px > 26) { _score += CapValue(); _flash = 0.25f; _scrap.RemoveAt(i); continue; }
                 Rect(px, 46, 4, 4, C(236, 200, 80));
                 Px(px + 1, 47, C(255, 250, 200));
             }
@@ -184,7 +184,7 @@ namespace Aldara.PastelScrap
 
             // This is a local function, so it can be used above its declaration. Each cap is worth
             // 12 to 89.
-            int P() => _r.Next(12, 90);
+            int CapValue() => _r.Next(12, 90);
 
             // the rover: the same little guy, riding above the field
                 Spr(Mon, (int)mx, 39, ch => ch == 'm' ? C(58, 78, 58) : (ch == 'R' ? C(255, 50, 50) : (Color32?)null));
