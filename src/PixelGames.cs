@@ -9,7 +9,7 @@ namespace Aldara.PastelScrap
     {
         public const int W = 80, H = 64, Count = 6;
         public readonly Texture2D Tex;
-        readonly Color32[] _b = new Color32[W * H];
+        readonly Color32[] _pixels = new Color32[W * H];
 
         int _game, _score;
         float _boot, _t;
@@ -26,7 +26,7 @@ namespace Aldara.PastelScrap
 
         static Color32 C(int r, int g, int b) => new Color32((byte)r, (byte)g, (byte)b, 255);
 
-        void Push() { Tex.SetPixels32(_b); Tex.Apply(false); }
+        void Push() { Tex.SetPixels32(_pixels); Tex.Apply(false); }
 
         void Px(int x, int y, Color32 c)
         {
@@ -36,7 +36,7 @@ namespace Aldara.PastelScrap
             if ((uint)x >= W || (uint)y >= H) return;
             // Row 0 of the texture's pixel array is the bottom row, so y is flipped here to make y
             // = 0 the top of the screen for every game.
-            _b[(H - 1 - y) * W + x] = c;
+            _pixels[(H - 1 - y) * W + x] = c;
         }
 
         void Rect(int x, int y, int w, int h, Color32 c)
@@ -44,7 +44,7 @@ namespace Aldara.PastelScrap
             for (int j = y; j < y + h; j++) for (int i = x; i < x + w; i++) Px(i, j, c);
         }
 
-        void Clear(Color32 c) { for (int i = 0; i < _b.Length; i++) _b[i] = c; }
+        void Clear(Color32 c) { for (int i = 0; i < _pixels.Length; i++) _pixels[i] = c; }
 
         static readonly string[] Dig = {"111101101101111", "010110010010111", "111001111100111", "111001111001111", "101101111001001", "111100111001111", "111100111101111", "111001001010010", "111101111101111", "111101111001111"};
 
