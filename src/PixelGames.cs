@@ -145,7 +145,7 @@ namespace Aldara.PastelScrap
             // x -14.
             _cycle = (_cycle + dt) % 12f;
             // the rover slides in from 4s to 9s, then slides back out until 11s
-                float mx = -14f;
+            float mx = -14f;
             if (_cycle > 4f && _cycle < 9f) mx = Mathf.Lerp(-14f, 22f, Mathf.SmoothStep(0f, 1f, (_cycle - 4f) / 5f));
             else if (_cycle >= 9f && _cycle < 11f) mx = Mathf.Lerp(22f, -14f, (_cycle - 9f) / 2f);
             // Scrolling speeds up from 14 to 34 px/s once the rover is more than part-way in.
@@ -187,9 +187,9 @@ namespace Aldara.PastelScrap
             int CapValue() => _r.Next(12, 90);
 
             // the rover: the same little guy, riding above the field
-                Spr(Mon, (int)mx, 39, ch => ch == 'm' ? C(58, 78, 58) : (ch == 'R' ? C(255, 50, 50) : (Color32?)null));
+            Spr(Mon, (int)mx, 39, ch => ch == 'm' ? C(58, 78, 58) : (ch == 'R' ? C(255, 50, 50) : (Color32?)null));
             // the emperor behind him, alternating two frames (faster while shooting)
-                int em = (int)(_t * (shooting ? 12 : 6)) % 2;
+            int em = (int)(_t * (shooting ? 12 : 6)) % 2;
             Spr(em == 0 ? Emp1 : Emp2, 32, 41, ch =>
                 ch == 'V' ? C(40, 60, 90) : ch == 'H' ? C(170, 172, 176) : ch == 'O' ? C(232, 118, 40) : ch == 'K' ? C(40, 40, 44) : ch == 'B' ? C(120, 90, 60) : (Color32?)null);
             // the laser beam while firing
@@ -438,7 +438,7 @@ namespace Aldara.PastelScrap
             // 0 to 6.
             if (_spawnE <= 0f) { _spawnE = 0.5f + (float)_r.NextDouble() * 0.6f; _en.Add(new Vector3(6 + _r.Next(68), 4, (float)_r.NextDouble() * 6)); }
             // the ship tracks the oldest brain so it always has something to kill
-                float target = _en.Count > 0 ? _en[0].x : 40f;
+            float target = _en.Count > 0 ? _en[0].x : 40f;
             _shipX = Mathf.MoveTowards(_shipX, target, 40f * dt);
             if (_fire <= 0f) { _fire = 0.22f; _bul.Add(new Vector3(_shipX, 54, 0)); }
 
@@ -497,8 +497,8 @@ namespace Aldara.PastelScrap
             _runT += dt;
             // The score is tenths of a second survived.
             _score = (int)(_runT * 10); // distance
-                // Speed ramps from 36 to 66 px/s over the first 30 s.
-                float speed = 36f + Mathf.Min(_runT, 30f);
+            // Speed ramps from 36 to 66 px/s over the first 30 s.
+            float speed = 36f + Mathf.Min(_runT, 30f);
 
             _nextObs -= dt;
             // y is a height level from 3 to 5, drawn as 6 to 10 px tall.
@@ -527,7 +527,7 @@ namespace Aldara.PastelScrap
             Rect(0, 52, W, 12, C(160, 220, 150));
             Rect(0, 52, W, 1, C(110, 190, 110));
             // cobblestone dashes scrolling under the runner
-                int step = 6;
+            int step = 6;
             for (int x = -((int)(_runT * speed) % step); x < W; x += step) Px(x, 55, C(130, 200, 125));
             foreach (var o in _obs) { int h = (int)o.y * 2; Rect((int)o.x, 52 - h, 4, h, C(255, 170, 120)); Rect((int)o.x + 1, 52 - h - 1, 2, 1, C(255, 120, 150)); }
             bool run = _by <= 0f;
